@@ -57,19 +57,13 @@ public class AigClientTests
     {
         var client = new AigClient(new EchoProviderFactory(), Options());
 
-        var chunks = new List<AiResponse>();
-        await foreach (var chunk in client.SendStreamAsync(Request("echo/m", "one two three")))
-            chunks.Add(chunk);
+        var chunks = await client.SendStreamAsync(Request("echo/m", "one two three")).ToListAsync();
         Assert.Equal(new[] { "ONE", "TWO", "THREE" }, chunks.Select(c => c.GetTextContent()));
 
-        var errors = new List<AiResponse>();
-        await foreach (var chunk in client.SendStreamAsync(Request("none/m")))
-            errors.Add(chunk);
+        var errors = await client.SendStreamAsync(Request("none/m")).ToListAsync();
         Assert.NotNull(Assert.Single(errors).Error);
 
-        var invalid = new List<AiResponse>();
-        await foreach (var chunk in client.SendStreamAsync(Request("echo/m"), new ProviderConfig { MaxRetries = -1 }))
-            invalid.Add(chunk);
+        var invalid = await client.SendStreamAsync(Request("echo/m"), new ProviderConfig { MaxRetries = -1 }).ToListAsync();
         Assert.Equal("Invalid provider configuration", Assert.Single(invalid).Error!.Message);
     }
 

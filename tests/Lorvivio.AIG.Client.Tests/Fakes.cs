@@ -22,11 +22,8 @@ public class FlakyProvider : IAiProvider
             : new AiResponse { Model = request.Model, Content = "ok" });
     }
 
-    public IAsyncEnumerable<AiResponse> SendCompletionStreamAsync(AiRequest request, ProviderConfig config, CancellationToken cancellationToken = default)
-    {
-        Calls++;
-        return AsyncEnumerable.Empty<AiResponse>();
-    }
+    public IAsyncEnumerable<AiResponse> SendCompletionStreamAsync(AiRequest request, ProviderConfig config, CancellationToken cancellationToken = default) =>
+        AsyncEnumerable.Empty<AiResponse>();
 }
 
 /// <summary>
