@@ -82,7 +82,6 @@ public class AigClient : IAigClient
     /// <returns>The AI response</returns>
     public async Task<AiResponse> SendAsync(AiRequest request, ProviderConfig providerConfig, CancellationToken cancellationToken = default)
     {
-        IAiProvider provider;
         // The provider is still taken from request.Model, so an explicit config only supplies
         // settings and does not change which provider handles the call.
         string providerName = request.Model.ParseProviderModel().ProviderName;
@@ -91,7 +90,7 @@ public class AigClient : IAigClient
         {
             // This call is inside the try, so a failure in the factory, validation or provider
             // becomes an error response prefixed "Request failed:".
-            provider = _providerFactory.GetProvider(providerName);
+            var provider = _providerFactory.GetProvider(providerName);
             
             if (!provider.ValidateConfig(providerConfig))
             {
@@ -327,12 +326,10 @@ public class AigClient : IAigClient
         ProviderConfig providerConfig, 
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        IAiProvider provider;
-        
         var (providerName, _) = request.Model.ParseProviderModel();
         // There is no try/catch in this overload, so exceptions from the factory, validation or
         // provider stream reach the code enumerating the results instead of becoming error chunks.
-        provider = _providerFactory.GetProvider(providerName);
+        var provider = _providerFactory.GetProvider(providerName);
         
         if (!provider.ValidateConfig(providerConfig))
         {
